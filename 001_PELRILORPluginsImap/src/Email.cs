@@ -100,14 +100,14 @@ namespace PELRILOR.Plugins.Imap
                 case "Plain":
                     return new SaslMechanismPlain(user, password);      // Username and password are encoded with base64 and sent as plaintext
                 case "GSSAPI":
-                    log.Write(LogEvent.Warning, "GSSAPI authorization is not supported. Using Plaint instead.");
+                    log.Write(LogEvent.WARNING, "GSSAPI authorization is not supported. Using Plaint instead.");
                     return new SaslMechanismPlain(user, password);      // GSSAPI authorization is not supported
                 case "Login":
                     return new SaslMechanismLogin(user, password);      // Obsolete authentication kind
                 case "NTLM":
                     return new SaslMechanismNtlm(user, password);       // NTLM authentication
                 case "KerberosV4":
-                    log.Write(LogEvent.Warning, "KerberosV4 authorization is not supported. Using Plaint instead.");
+                    log.Write(LogEvent.WARNING, "KerberosV4 authorization is not supported. Using Plaint instead.");
                     return new SaslMechanismPlain(user, password);      // KerberosV4 authorization is not supported
                 default:
                     return new SaslMechanismPlain(user, password);      // A reasonable default
@@ -143,7 +143,7 @@ namespace PELRILOR.Plugins.Imap
         /// </summary>
         PluginAuthParams? IPluginInfo.GetAuthParams() => null;
 
-        PluginCategory IPluginInfo.GetCategory() => PluginCategory.email;
+        PluginCategory IPluginInfo.GetCategory() => PluginCategory.EMail;
 
         PluginFeatures IPluginInfo.GetFeatures() => new()
         {
@@ -151,7 +151,7 @@ namespace PELRILOR.Plugins.Imap
             SupportsWriteBatching = false
         };
 
-        FileSystemType IPluginInfo.GetFileSystemType() => FileSystemType.File;
+        FileSystemType IPluginInfo.GetFileSystemType() => FileSystemType.Source;
 
         string IPluginInfo.GetName() => "E-mail";
 

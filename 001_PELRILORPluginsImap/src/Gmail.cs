@@ -116,7 +116,7 @@ namespace PELRILOR.Plugins.Imap
         protected override bool ShouldReconnect() {
             UpdateAuthorizationDataIfNeeded();
             if (userCredential!.Token.IsStale) {
-                log.Write(LogEvent.Message, "Current access token is stale. Reconnecting to the IMAP server is required.");
+                log.Write(LogEvent.MESSAGE, "Current access token is stale. Reconnecting to the IMAP server is required.");
                 return true;
             }
             return base.ShouldReconnect();
@@ -137,7 +137,7 @@ namespace PELRILOR.Plugins.Imap
 
                 // An empty token is only logged; the refresh request is still made with it.
                 if (refreshToken.Length == 0) {
-                    log.Write(LogEvent.Error, "Refresh token is not set.");   //!< No refresh token?
+                    log.Write(LogEvent.FAILURE, "Refresh token is not set.");   //!< No refresh token?
                 }
 
                 // Obtain an access token using the refresh token
@@ -148,7 +148,7 @@ namespace PELRILOR.Plugins.Imap
                     // If saving fails, only an error is logged and the new token is still used for
                     // this session.
                     if (!link.SetValue("Password", tokenResponse.RefreshToken)) {
-                        log.Write(LogEvent.Error, "Cannot save the updated refresh token.");       //!< Cannot save refreshed token
+                        log.Write(LogEvent.FAILURE, "Cannot save the updated refresh token.");       //!< Cannot save refreshed token
                     }
                 }
 
@@ -198,7 +198,7 @@ namespace PELRILOR.Plugins.Imap
         /// </summary>
         PluginAuthParams? IPluginInfo.GetAuthParams() => new PluginAuthParams(ClientId, ClientSecret, AuthEndpoint, TokenEndpoint, Scope, Ports);
 
-        PluginCategory IPluginInfo.GetCategory() => PluginCategory.email;
+        PluginCategory IPluginInfo.GetCategory() => PluginCategory.EMail;
 
         PluginFeatures IPluginInfo.GetFeatures() => new()
         {
@@ -206,7 +206,7 @@ namespace PELRILOR.Plugins.Imap
             SupportsWriteBatching = false
         };
 
-        FileSystemType IPluginInfo.GetFileSystemType() => FileSystemType.File;
+        FileSystemType IPluginInfo.GetFileSystemType() => FileSystemType.Source;
 
         string IPluginInfo.GetName() => "Gmail";
 

@@ -67,29 +67,29 @@ namespace PELRILOR.Plugins.Imap
         /// </summary>
         protected void SynchronizeFolders()
         {
-            Log.Write(LogEvent.NOTICE, "Fetching folders from the server");
+            Log.Write(LogEvent.MESSAGE, "Fetching folders from the server");
             var collectedFolders = new HashSet<ImapFolder>(new ImapFolderEqualityComparer());
             
-            log.Write(LogEvent.NOTICE, "Fetching folders from personal namespaces");
+            log.Write(LogEvent.MESSAGE, "Fetching folders from personal namespaces");
             FetchAllFoldersFromNamespaces(collectedFolders, client.PersonalNamespaces);
-            log.Write(LogEvent.NOTICE, "Fetching folders from shared namespaces");
+            log.Write(LogEvent.MESSAGE, "Fetching folders from shared namespaces");
             FetchAllFoldersFromNamespaces(collectedFolders, client.SharedNamespaces);
-            log.Write(LogEvent.NOTICE, "Fetching folders from other namespaces");
+            log.Write(LogEvent.MESSAGE, "Fetching folders from other namespaces");
             FetchAllFoldersFromNamespaces(collectedFolders, client.OtherNamespaces);
 
             // If we already can't find the INBOX, let's emulate the logic other clients use. The INBOX is a special folder that's represented by the
             // path "INBOX". All mail clients can find the inbox this folder at any point in time by requesting this path.
             if (collectedFolders.FirstOrDefault(f => f.FullName.Equals("INBOX", StringComparison.InvariantCultureIgnoreCase)) == null)
             {
-                Log.Write(LogEvent.NOTICE, "The INBOX folder was not fetched from namespaces, fallback to auto detection");
+                Log.Write(LogEvent.MESSAGE, "The INBOX folder was not fetched from namespaces, fallback to auto detection");
                 var inbox = AsImapFolder(client.Inbox);
                 if (inbox == null)
                 {
-                    log.Write(LogEvent.ERROR, "Failed to auto detect the INBOX folder");
+                    log.Write(LogEvent.FAILURE, "Failed to auto detect the INBOX folder");
                 }
                 else
                 {
-                    Log.Write(LogEvent.NOTICE, FormatImapFolder(inbox));
+                    Log.Write(LogEvent.MESSAGE, FormatImapFolder(inbox));
 
                     if (inbox.FullName == string.Empty)
                     {
@@ -108,7 +108,7 @@ namespace PELRILOR.Plugins.Imap
             var orderedCollectedFolders = collectedFolders.OrderBy(f => f.FullName.Length);
 
             // Let the world know.
-            Log.Write(LogEvent.NOTICE, "Server is reporting the following folders:");
+            Log.Write(LogEvent.MESSAGE, "Server is reporting the following folders:");
             foreach (var folder in orderedCollectedFolders)
             {
                 try
@@ -118,7 +118,7 @@ namespace PELRILOR.Plugins.Imap
                 }
                 catch { }
 
-                Log.Write(LogEvent.NOTICE, "{0} (Count = {1}, Size = {2}, Flags = {3})",
+                Log.Write(LogEvent.MESSAGE, "{0} (Count = {1}, Size = {2}, Flags = {3})",
                     folder.FullName.Replace(folder.DirectorySeparator, '/'),
                     folder.Count,
                     folder.Size.HasValue ? folder.Size.Value.ToString() : "Unknown",
@@ -140,7 +140,7 @@ namespace PELRILOR.Plugins.Imap
         {
             foreach (var @namespace in namespaces)
             {
-                log.Write(LogEvent.NOTICE, $"Namespace (Path = {@namespace.Path}; DirectorySeparator = {@namespace.DirectorySeparator})");
+                log.Write(LogEvent.MESSAGE, $"Namespace (Path = {@namespace.Path}; DirectorySeparator = {@namespace.DirectorySeparator})");
                 var folder = AsImapFolder(client.GetFolder(@namespace)); // By definition, every namespace is always an IMAP folder.
                 if (folder == null) continue;
 
@@ -154,7 +154,7 @@ namespace PELRILOR.Plugins.Imap
                 while (folderQueue.Count > 0)
                 {
                     var nextFolder = folderQueue.Dequeue();
-                    log.Write(LogEvent.NOTICE, FormatImapFolder(nextFolder) ?? "");
+                    log.Write(LogEvent.MESSAGE, FormatImapFolder(nextFolder) ?? "");
 
                     // WORKAROUND: In Mercury's FS, namespaces can begin with "" (empty string) and it causes infinite recursion.
                     //             This treats the odd server if it were to return this. But at least it shouldn't put any noticable overhead.
@@ -260,12 +260,12 @@ namespace PELRILOR.Plugins.Imap
             client.Disconnected += Client_Disconnected;
             client.Connect(GetServerHost(), GetServerPort(), GetServerSslMode());
 
-            Log.Write(LogEvent.NOTICE, "Server capabilities: {0}", client.Capabilities.ToString());
+            Log.Write(LogEvent.MESSAGE, "Server capabilities: {0}", client.Capabilities.ToString());
 
-            Log.Write(LogEvent.NOTICE, "Server is reporting the following auth mechanisms:");
+            Log.Write(LogEvent.MESSAGE, "Server is reporting the following auth mechanisms:");
             foreach (var authMechanism in client.AuthenticationMechanisms)
             {
-                Log.Write(LogEvent.NOTICE, authMechanism);
+                Log.Write(LogEvent.MESSAGE, authMechanism);
             }
 
             var credMechanism = GetServerCredentials();
@@ -314,8 +314,8 @@ namespace PELRILOR.Plugins.Imap
             }
             catch (Exception e)
             {
-                log.Write(LogEvent.ERROR, "Could not connect to the IMAP server");
-                log.Write(LogEvent.ERROR, e);
+                log.Write(LogEvent.FAILURE, "Could not connect to the IMAP server");
+                log.Write(LogEvent.FAILURE, e);
                 return false;
             }
         }
@@ -349,16 +349,16 @@ namespace PELRILOR.Plugins.Imap
                                 stackTrace.Throw();
                             }
                             disconnectedExceptionsRaised = true;
-                            log.Write(LogEvent.ERROR, e);
+                            log.Write(LogEvent.FAILURE, e);
                         }
                     }
 
-                    log.Write(LogEvent.ERROR, "Retrying...");
+                    log.Write(LogEvent.FAILURE, "Retrying...");
                     Thread.Sleep(waitTime);
                 }
 
-                log.Write(LogEvent.ERROR, "Could not connect to the IMAP server in {0} attempts.", retryWindow.Length);
-                throw new PluginException(PELRILOR.Managed.Interfaces.ErrorCode.Connection);
+                log.Write(LogEvent.FAILURE, "Could not connect to the IMAP server in {0} attempts.", retryWindow.Length);
+                throw new PluginException(PELRILOR.Managed.Interfaces.ErrorCode.CRITICAL);
             }
         }
 
@@ -623,7 +623,7 @@ namespace PELRILOR.Plugins.Imap
                 {
                     // Using a dictionary, we cannot assign null keys or values, so we skip unexisting messages instead! That means we won't write anything for unexisting
                     // messages, and won't have the key in the dictionary either, so we'll be able to determine if the message exists or not with `TryGetValue`.
-                    log.Write(LogEvent.ERROR, "Message {0} does not exist in folder {1}", path, folder.InternalFolder.FullName);
+                    log.Write(LogEvent.FAILURE, "Message {0} does not exist in folder {1}", path, folder.InternalFolder.FullName);
                     continue;
                 }
 
@@ -700,7 +700,7 @@ namespace PELRILOR.Plugins.Imap
             var mime = MimeMessage.Load(stream);
             if (MessageHash.CustomTryGetValue(parentFolder.HashLookupTable, mime, out IMAPSessionMessage? foundMessage))
             {
-                log.Write(LogEvent.NOTICE, "Message {0} already exist in the mailbox folder ({1}), not uploading", path, foundMessage.Name);
+                log.Write(LogEvent.MESSAGE, "Message {0} already exist in the mailbox folder ({1}), not uploading", path, foundMessage.Name);
                 // Pretend our job is done here. Even though there's the possibility of failing to properly upload a message and getting this behaviour, this
                 // is a very special and odd case.
                 return true;
@@ -733,7 +733,7 @@ namespace PELRILOR.Plugins.Imap
                 if (!folder.InternalFolder.Attributes.HasFlag(FolderAttributes.NoSelect)
                     && !folder.InternalFolder.Attributes.HasFlag(FolderAttributes.NonExistent))
                 {
-                    log.Write(LogEvent.NOTICE, "Synchronizing folder listing {0}", folder.InternalFolder.FullName.Replace(folder.InternalFolder.DirectorySeparator, '/'));
+                    log.Write(LogEvent.MESSAGE, "Synchronizing folder listing {0}", folder.InternalFolder.FullName.Replace(folder.InternalFolder.DirectorySeparator, '/'));
                     SelectFolder(folder);
                     var summaries = folder.InternalFolder.Fetch(0, -1, MessageSummaryItems.UniqueId | MessageSummaryItems.InternalDate | MessageSummaryItems.Envelope | MessageSummaryItems.Size);
                     UpdateCachedListing(folder, summaries);
@@ -754,7 +754,7 @@ namespace PELRILOR.Plugins.Imap
             {
                 if (folderListing.InternalFolder.Open(FolderAccess.ReadWrite) != FolderAccess.ReadWrite)
                 {
-                    log.Write(LogEvent.ERROR, "Cannot open folder '{0}' for ReadWrite.", folderListing.InternalFolder.FullName.Replace(folderListing.InternalFolder.DirectorySeparator, '/'));
+                    log.Write(LogEvent.FAILURE, "Cannot open folder '{0}' for ReadWrite.", folderListing.InternalFolder.FullName.Replace(folderListing.InternalFolder.DirectorySeparator, '/'));
                 }
             }
         }

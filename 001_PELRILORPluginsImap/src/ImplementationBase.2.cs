@@ -147,7 +147,7 @@ namespace PELRILOR.Plugins.Imap
                     {
                         // The batch listed the path but its flush returned no stream for it, as
                         // happens when FlushReadBatch has not been called yet.
-                        log.Write(LogEvent.Error, "Cannot open message '{0}' for reading. It was not downloaded during the read batch flush.", path);
+                        log.Write(LogEvent.FAILURE, "Cannot open message '{0}' for reading. It was not downloaded during the read batch flush.", path);
                         PluginException.Failed();
                     }
 
@@ -177,7 +177,7 @@ namespace PELRILOR.Plugins.Imap
             // stream's current position, and that position advances from call to call.
             if (!this.openedMessages.ContainsKey(fh))
             {
-                log.Write(LogEvent.Error, "Cannot read message. Invalid message handle '{0}'.", fh);
+                log.Write(LogEvent.FAILURE, "Cannot read message. Invalid message handle '{0}'.", fh);
                 PluginException.Failed();
             }
 
@@ -198,7 +198,7 @@ namespace PELRILOR.Plugins.Imap
         {
             if (!this.openedMessages.ContainsKey(fh))
             {
-                log.Write(LogEvent.Error, "Cannot read message. Invalid message handle '{0}'.", fh);
+                log.Write(LogEvent.FAILURE, "Cannot read message. Invalid message handle '{0}'.", fh);
                 PluginException.Failed();
             }
 
@@ -213,7 +213,7 @@ namespace PELRILOR.Plugins.Imap
         {
             if (!this.openedMessages.ContainsKey(fh))
             {
-                log.Write(LogEvent.Error, "Cannot read message. Invalid message handle '{0}'.", fh);
+                log.Write(LogEvent.FAILURE, "Cannot read message. Invalid message handle '{0}'.", fh);
                 PluginException.Failed();
             }
 
@@ -287,7 +287,7 @@ namespace PELRILOR.Plugins.Imap
         {
             if (!this.readBatches.ContainsKey(bh))
             {
-                log.Write(LogEvent.Error, "Cannot add message '{0}' to the read batch. Invalid batch handle '{1}'.", path, bh);
+                log.Write(LogEvent.FAILURE, "Cannot add message '{0}' to the read batch. Invalid batch handle '{1}'.", path, bh);
                 PluginException.Failed();
             }
 
@@ -307,7 +307,7 @@ namespace PELRILOR.Plugins.Imap
             // size check and the running total below.
             if (messageData == null)
             {
-                log.Write(LogEvent.Error, "Cannot add message '{0}' to the read batch. It does not exist.", path, bh);
+                log.Write(LogEvent.FAILURE, "Cannot add message '{0}' to the read batch. It does not exist.", path, bh);
                 PluginException.NotFound();
             }
 
@@ -337,7 +337,7 @@ namespace PELRILOR.Plugins.Imap
         {
             if (!this.readBatches.ContainsKey(bh))
             {
-                log.Write(LogEvent.Error, "Cannot flush the read batch {0}. Invalid batch handle '{1}'.", bh);
+                log.Write(LogEvent.FAILURE, "Cannot flush the read batch {0}. Invalid batch handle '{1}'.", bh);
                 PluginException.Failed();
             }
 
@@ -357,7 +357,7 @@ namespace PELRILOR.Plugins.Imap
         {
             if (!this.readBatches.ContainsKey(bh))
             {
-                log.Write(LogEvent.Error, "Cannot release the read batch {0}. Invalid batch handle '{1}'.", bh);
+                log.Write(LogEvent.FAILURE, "Cannot release the read batch {0}. Invalid batch handle '{1}'.", bh);
                 PluginException.Failed();
             }
 

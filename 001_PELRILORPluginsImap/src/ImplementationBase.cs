@@ -77,7 +77,7 @@ namespace PELRILOR.Plugins.Imap
             // Both creation and modification dates take the message date.
             Attributes = new FAttributes
             {
-                Type = FileType.File,
+                Type = FileType.Normal,
                 Size = messageSize,
                 CreationDate = messageDate,
                 LastModificationDate = messageDate

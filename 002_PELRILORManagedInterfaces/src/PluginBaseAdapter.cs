@@ -109,6 +109,19 @@ namespace PELRILOR.Managed.Interfaces
             }
         }
 
+        public ErrorCode GetElementAttributes(string path, ref FAttributes attributes)
+        {
+            try
+            {
+                attributes = Base.GetElementAttributes(path);
+                return ErrorCode.SUCCESS;
+            }
+            catch (Exception e)
+            {
+                return LogExceptionAndReturn(e, default, "Cannot get attributes of '{0}'.", path);
+            }
+        }
+
         public ErrorCode GetListing(string path, FileList fileList)
         {
             try
