@@ -337,7 +337,7 @@ namespace PELRILOR.Plugins.Imap
         {
             if (!this.readBatches.ContainsKey(bh))
             {
-                log.Write(LogEvent.FAILURE, "Cannot flush the read batch {0}. Invalid batch handle '{1}'.", bh);
+                log.Write(LogEvent.FAILURE, "Cannot flush the read batch {0}. Invalid batch handle '{0}'.", bh);
                 PluginException.Failed();
             }
 
@@ -357,7 +357,7 @@ namespace PELRILOR.Plugins.Imap
         {
             if (!this.readBatches.ContainsKey(bh))
             {
-                log.Write(LogEvent.FAILURE, "Cannot release the read batch {0}. Invalid batch handle '{1}'.", bh);
+                log.Write(LogEvent.FAILURE, "Cannot release the read batch {0}. Invalid batch handle '{0}'.", bh);
                 PluginException.Failed();
             }
 

@@ -175,6 +175,19 @@ namespace PELRILOR.Managed.Interfaces
             }
         }
 
+        public virtual ErrorCode AddToReadBatch(string path, uint bh)
+        {
+            try
+            {
+                Base.AddToReadBatch(path, bh);
+                return ErrorCode.SUCCESS;
+            }
+            catch (Exception e)
+            {
+                return LogExceptionAndReturn(e, default, "Cannot add '{0}' to the read batch {1}.", path, bh);
+            }
+        }
+
         public virtual ErrorCode FlushReadBatch(uint bh)
         {
             try
@@ -309,6 +322,33 @@ namespace PELRILOR.Managed.Interfaces
             catch (Exception e)
             {
                 return LogExceptionAndReturn(e, default, "Exception raised during the commiting of a transaction.");
+            }
+        }
+
+        public virtual ErrorCode NewWriteBatch(ref uint bh)
+        {
+            try
+            {
+                bh = Base.NewWriteBatch();
+                return ErrorCode.SUCCESS;
+            }
+            catch (Exception e)
+            {
+                bh = default;
+                return LogExceptionAndReturn(e, default, "Cannot create new write batch");
+            }
+        }
+
+        public virtual ErrorCode AddToWriteBatch(string path, uint bh)
+        {
+            try
+            {
+                Base.AddToWriteBatch(path, bh);
+                return ErrorCode.SUCCESS;
+            }
+            catch (Exception e)
+            {
+                return LogExceptionAndReturn(e, default, "Cannot add '{0}' to the write batch {1}.", path, bh);
             }
         }
 
