@@ -63,9 +63,9 @@ namespace PELRILOR.Plugins.Imap
             }
 
             // A parsed port is used as is; an empty or non-numeric one falls back by encryption
-            // mode, so "TLS", "StartTLS" or an unknown type yield 993 and only "Clear" yields 143.
+            // mode, so "TLS" or an unknown type yield 993 and "Clear" or "StartTLS" yield 143.
             if (!int.TryParse(portStr, out port)) {
-                if (sslMode != SecureSocketOptions.None) {
+                if (sslMode == SecureSocketOptions.SslOnConnect) {
                     port = 993;         // IMAPS server
                 } else {
                     port =  143;        // Plaintext or STARTTLS IMAP server
