@@ -171,7 +171,8 @@ namespace PELRILOR.Plugins.Imap
                 equalParts++;
             }
 
-            if (CustomEquals(a.Envelope.ReplyTo, b.ReplyTo))
+            // A server fills the envelope's Reply-To from From where the message has none.
+            if (CustomEquals(a.Envelope.ReplyTo, b.ReplyTo.Count > 0 ? b.ReplyTo : b.From))
             {
                 equalParts++;
             }
