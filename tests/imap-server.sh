@@ -1,9 +1,10 @@
 #!/usr/bin/env bash
 # Starts or stops a Dovecot IMAP server of its own on 127.0.0.1:10143 for the tests and the example:
-# user "tester", password "secret", maildir storage, config and mail in tests/.imap/.
+# user "tester", password "secret", maildir storage, config and mail in /tmp/pelrilor-imap/.
 # It leaves any system-wide Dovecot alone.
 set -eu
-dir="$(cd "$(dirname "$0")" && pwd)/.imap"
+# Under /tmp, which the mail user "nobody" can reach wherever the checkout lies.
+dir=/tmp/pelrilor-imap
 conf="$dir/dovecot.conf"
 
 case "${1:-}" in
