@@ -121,7 +121,7 @@ namespace PELRILOR.Tests
         }
 
         [Fact]
-        public void DownloadsAReadBatch()
+        public unsafe void DownloadsAReadBatch()
         {
             var folder = Mailbox.Folder("Batch", Mailbox.Message("One", "one@batch", "First."), Mailbox.Message("Two", "two@batch", "Second."));
             using var host = new Host();
@@ -131,6 +131,23 @@ namespace PELRILOR.Tests
             Assert.Equal(ErrorCode.SUCCESS, session.Batch(into, [$"{folder}\\{Mailbox.FileName(1)}", $"{folder}\\{Mailbox.FileName(2)}"]));
             Assert.Contains("First.", File.ReadAllText(Path.Combine(into, Mailbox.FileName(1))));
             Assert.Contains("Second.", File.ReadAllText(Path.Combine(into, Mailbox.FileName(2))));
+
+            // A batched message opened a second time reads from its start again.
+            var batch = new IBackupDataRead_NewReadBatch_Args { Obj = session.Obj };
+            Host.Must(DispatcherMethod.IBackupDataRead_NewReadBatch, ref batch);
+            var first = $"{folder}\\{Mailbox.FileName(1)}";
+            fixed (char* path = first)
+            {
+                var add = new IBackupDataRead_AddToReadBatch_Args { Obj = session.Obj, StrPath = (nint)path, Bh = batch.Bh };
+                Host.Must(DispatcherMethod.IBackupDataRead_AddToReadBatch, ref add);
+                var flush = new IBackupDataRead_FlushReadBatch_Args { Obj = session.Obj, Bh = batch.Bh };
+                Host.Must(DispatcherMethod.IBackupDataRead_FlushReadBatch, ref flush);
+            }
+            foreach (var output in new[] { new MemoryStream(), new MemoryStream() })
+            {
+                Assert.Equal(ErrorCode.SUCCESS, session.Get(first, output));
+                Assert.Contains("First.", System.Text.Encoding.ASCII.GetString(output.ToArray()));
+            }
         }
 
         [Fact]
@@ -146,8 +163,18 @@ namespace PELRILOR.Tests
                 Assert.Equal(ErrorCode.SUCCESS, writer.Put($"{folder}\\restored.eml", Bytes(message)));
             }
 
+
+            // Within one session, an uploaded message is listed and not uploaded again.
+            var another = Mailbox.Message("Another", "another@upload");
+            using (var writer = new Session(Email, Mailbox.SettingsFile, true))
+            {
+                Assert.Equal(ErrorCode.SUCCESS, writer.Put($"{folder}\\restored.eml", Bytes(another)));
+                Assert.Equal(3, List(writer, folder).Count);
+                Assert.Equal(ErrorCode.SUCCESS, writer.Put($"{folder}\\restored.eml", Bytes(another)));
+            }
+
             using var session = new Session(Email, Mailbox.SettingsFile, false);
-            Assert.Equal(2, List(session, folder).Count);
+            Assert.Equal(3, List(session, folder).Count);
         }
 
         [Fact]

@@ -353,6 +353,10 @@ namespace PELRILOR.Plugins.Imap
                         }
                     }
 
+                    if (waitTime == retryWindow[^1])
+                    {
+                        break;
+                    }
                     log.Write(LogEvent.FAILURE, "Retrying...");
                     Thread.Sleep(waitTime);
                 }
@@ -706,6 +710,8 @@ namespace PELRILOR.Plugins.Imap
                 return true;
             }
             parentFolder.InternalFolder.Append(mime, MessageFlags.None, mime.Date);
+            // The listing and the hash lookup table no longer hold every message of the folder.
+            parentFolder.NeedsSynchronization = true;
 
             return true;
         }
@@ -840,6 +846,8 @@ namespace PELRILOR.Plugins.Imap
                 // After data normalization, the message table and the list has the same values at all times. So we can parse it easily.
                 folder.MessagesTable.Clear();
                 folder.MessagesList.Clear();
+                folder.IsHashLookupTableFilled = false;
+                folder.HashLookupTable.Clear();
                 foreach (var messageSummary in messageSummaries)
                 {
                     var message = new IMAPSessionMessage(messageSummary);

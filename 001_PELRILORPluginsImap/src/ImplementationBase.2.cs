@@ -6,7 +6,7 @@
  * ReadFile, WriteFile and CloseFile only work after OpenFile has issued that handle. Writes are
  * buffered and uploaded in one piece when the handle is closed. Read batches follow the order
  * NewReadBatch, AddToReadBatch, FlushReadBatch, OpenFile on the batched paths, then
- * ReleaseReadBatch, which frees the downloaded streams that opened handles still share.
+ * ReleaseReadBatch, which frees the downloaded streams (each opened handle reads its own).
  */
 using PELRILOR.Managed.Interfaces;
 using PELRILOR.Plugins.Imap;
@@ -153,9 +153,10 @@ namespace PELRILOR.Plugins.Imap
 
                     // Generate a new handle.
                     newHandle = openedFilesCounter++;
-                    // The handle shares the batch's stream rather than a copy. The batch reference
-                    // tells CloseFile to leave the stream open so the batch can dispose it.
-                    this.openedMessages.Add(newHandle, new OpenedMessage(path, mode, newHandle, batch.DownloadedMessages[path], batch));
+                    // The handle reads its own stream over the batch stream's buffer, from the start.
+                    // The batch reference tells CloseFile that the batch disposes the data.
+                    MemoryStream batchStream = batch.DownloadedMessages[path];
+                    this.openedMessages.Add(newHandle, new OpenedMessage(path, mode, newHandle, new MemoryStream(batchStream.GetBuffer(), 0, (int)batchStream.Length, false), batch));
                 }
             }
             else
@@ -361,8 +362,8 @@ namespace PELRILOR.Plugins.Imap
                 PluginException.Failed();
             }
 
-            // Disposing the batch disposes every downloaded stream, including streams still held
-            // by read handles opened from it, so those handles can no longer read afterwards.
+            // Disposing the batch disposes every downloaded stream. Read handles opened from it
+            // keep their own streams over the same data until they are closed.
             this.readBatches[bh].Dispose();
             this.readBatches.Remove(bh);
         }
@@ -502,8 +503,8 @@ namespace PELRILOR.Plugins.Imap
             /// </param>  
             public OpenedMessage(string path, FileAccessMode mode, uint handle, MemoryStream stream, ReadBatch? readBatch)
             {
-                // The caller's stream is stored as given. For batch reads it is the same object
-                // held in the batch's DownloadedMessages.
+                // The caller's stream is stored as given. For batch reads it is a stream over the
+                // buffer of the one held in the batch's DownloadedMessages.
                 this.Path = path;
                 this.Mode = mode;
                 this.Handle = handle;
