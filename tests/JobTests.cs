@@ -163,7 +163,6 @@ namespace PELRILOR.Tests
                 Assert.Equal(ErrorCode.SUCCESS, writer.Put($"{folder}\\restored.eml", Bytes(message)));
             }
 
-
             // Within one session, an uploaded message is listed and not uploaded again.
             var another = Mailbox.Message("Another", "another@upload");
             using (var writer = new Session(Email, Mailbox.SettingsFile, true))
