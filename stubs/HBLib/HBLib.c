@@ -1,6 +1,6 @@
 /*
  * Stand-in for HBLib, the native backup host's own library, which is not to be had here.
- * It exports every function that 002_PELRILORManagedInterfaces/src/Native.cs imports, and the few
+ * It exports every function that PELRILOR.Managed.Interfaces/Native.cs imports, and the few
  * that the example host needs to open a Link and to make and read lists and strings:
  * - a native string holds UTF-16 text;
  * - the log writes each line to standard error with its event's name;
