@@ -6,7 +6,7 @@ using Xunit;
 
 namespace PELRILOR.Tests
 {
-    // One test a job of shared/PLAN.md, through the entry as the example host drives it, against the local server.
+    // What the plug-ins do, through the entry as the example host drives it, against the local server.
     public class JobTests
     {
         private const int Email = 0, Gmail = 1;
