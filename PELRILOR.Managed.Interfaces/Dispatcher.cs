@@ -124,20 +124,20 @@ namespace PELRILOR.Managed.Interfaces
         }
         private unsafe void Loader_GetPlugins(Loader_GetPlugins_Args* args)
         {
-            var rhs = new int[pluginFactories.Count];
-            for (int i = 0; i < rhs.Length; i++)
+            var result = new int[pluginFactories.Count];
+            for (int i = 0; i < result.Length; i++)
             {
-                rhs[i] = i;
+                result[i] = i;
             }
-            Marshal.Copy(rhs, 0, args->OutPlugins, rhs.Length);
+            Marshal.Copy(result, 0, args->OutPlugins, result.Length);
             args->Result = 1;
         }
         private unsafe void Factory_GetPluginInfo(Factory_GetPluginInfo_Args* args)
         {
-            IPluginInfo rhs = pluginFactories[args->Plugin].GetPluginInfo();
+            IPluginInfo result = pluginFactories[args->Plugin].GetPluginInfo();
 
-            GCHandle lhs = GCHandle.Alloc(rhs, GCHandleType.Normal);
-            args->Obj = GCHandle.ToIntPtr(lhs);
+            GCHandle handle = GCHandle.Alloc(result, GCHandleType.Normal);
+            args->Obj = GCHandle.ToIntPtr(handle);
             args->Result = 1;
         }
         private unsafe void Loader_DoGC(Loader_DoGC_Args* args)
@@ -162,76 +162,76 @@ namespace PELRILOR.Managed.Interfaces
         {
             var log = new Log(args->Log);
             var link = new Link(args->Link);
-            var rhs = pluginFactories[args->Plugin].GetBackupDataRead(log, link);
+            var result = pluginFactories[args->Plugin].GetBackupDataRead(log, link);
 
-            GCHandle lhs = GCHandle.Alloc(rhs, GCHandleType.Normal);
-            args->Obj = GCHandle.ToIntPtr(lhs);
+            GCHandle handle = GCHandle.Alloc(result, GCHandleType.Normal);
+            args->Obj = GCHandle.ToIntPtr(handle);
             args->Result = 1;
         }
         private unsafe void Factory_GetBackupDataWrite(Factory_GetBackupDataWrite_Args* args)
         {
             var log = new Log(args->Log);
             var link = new Link(args->Link);
-            var rhs = pluginFactories[args->Plugin].GetBackupDataWrite(log, link);
+            var result = pluginFactories[args->Plugin].GetBackupDataWrite(log, link);
 
-            GCHandle lhs = GCHandle.Alloc(rhs, GCHandleType.Normal);
-            args->Obj = GCHandle.ToIntPtr(lhs);
+            GCHandle handle = GCHandle.Alloc(result, GCHandleType.Normal);
+            args->Obj = GCHandle.ToIntPtr(handle);
             args->Result = 1;
         }
         private unsafe void Factory_DestroyPluginInfo(Factory_DestroyPluginInfo_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            ((IPluginInfo)lhs.Target!).Dispose();
-            lhs.Free();
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            ((IPluginInfo)handle.Target!).Dispose();
+            handle.Free();
 
             args->Result = 1;
         }
         private unsafe void Factory_DestroyBackupDataRead(Factory_DestroyBackupDataRead_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            ((IBackupDataRead)lhs.Target!).Dispose();
-            lhs.Free();
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            ((IBackupDataRead)handle.Target!).Dispose();
+            handle.Free();
 
             args->Result = 1;
         }
         private unsafe void Factory_DestroyBackupDataWrite(Factory_DestroyBackupDataWrite_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            ((IBackupDataWrite)lhs.Target!).Dispose();
-            lhs.Free();
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            ((IBackupDataWrite)handle.Target!).Dispose();
+            handle.Free();
 
             args->Result = 1;
         }
         private unsafe void PluginInfo_GetVersion(PluginInfo_GetVersion_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var rhs = ((IPluginInfo)lhs.Target!).GetVersion();
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var result = ((IPluginInfo)handle.Target!).GetVersion();
 
-            Native.String_Assign(args->Out, rhs);
+            Native.String_Assign(args->Out, result);
             args->Result = 1;
         }
         private unsafe void PluginInfo_GetName(PluginInfo_GetName_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var rhs = ((IPluginInfo)lhs.Target!).GetName();
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var result = ((IPluginInfo)handle.Target!).GetName();
 
-            Native.String_Assign(args->Out, rhs);
+            Native.String_Assign(args->Out, result);
             args->Result = 1;
         }
         private unsafe void PluginInfo_GetAuthParams(PluginInfo_GetAuthParams_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var rhs = ((IPluginInfo)lhs.Target!).GetAuthParams();
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var result = ((IPluginInfo)handle.Target!).GetAuthParams();
 
-            if (!rhs.HasValue) { args->Result = 0;  return; }
+            if (!result.HasValue) { args->Result = 0;  return; }
 
-            Native.String_Assign(args->ClientKey, rhs?.Key);
-            Native.String_Assign(args->ClientSecret, rhs?.Secret);
-            Native.String_Assign(args->AuthEndpoint, rhs?.AuthEndpoint);
-            Native.String_Assign(args->TokenEndpoint, rhs?.TokenEndpoint);
-            Native.String_Assign(args->Scope, rhs?.Scope);
+            Native.String_Assign(args->ClientKey, result?.Key);
+            Native.String_Assign(args->ClientSecret, result?.Secret);
+            Native.String_Assign(args->AuthEndpoint, result?.AuthEndpoint);
+            Native.String_Assign(args->TokenEndpoint, result?.TokenEndpoint);
+            Native.String_Assign(args->Scope, result?.Scope);
 
-            foreach (var port in rhs?.Ports!)
+            foreach (var port in result?.Ports!)
             {
                 Native.StringList_Add(args->Ports, port);
             }
@@ -240,240 +240,240 @@ namespace PELRILOR.Managed.Interfaces
         }
         private unsafe void PluginInfo_GetFeatures(PluginInfo_GetFeatures_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var rhs = ((IPluginInfo)lhs.Target!).GetFeatures();
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var result = ((IPluginInfo)handle.Target!).GetFeatures();
 
-            args->SupportsReadBatching = rhs.SupportsReadBatching ? 1 : 0;
-            args->SupportsWriteBatching = rhs.SupportsWriteBatching ? 1 : 0;
+            args->SupportsReadBatching = result.SupportsReadBatching ? 1 : 0;
+            args->SupportsWriteBatching = result.SupportsWriteBatching ? 1 : 0;
 
             args->Result = 1;
         }
         private unsafe void PluginInfo_GetFileSystemType(PluginInfo_GetFileSystemType_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var rhs = ((IPluginInfo)lhs.Target!).GetFileSystemType();
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var result = ((IPluginInfo)handle.Target!).GetFileSystemType();
 
-            args->FileSystemType = (uint)rhs;
+            args->FileSystemType = (uint)result;
 
             args->Result = 1;
         }
         private unsafe void PluginInfo_GetCategory(PluginInfo_GetCategory_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var rhs = ((IPluginInfo)lhs.Target!).GetCategory();
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var result = ((IPluginInfo)handle.Target!).GetCategory();
 
-            args->Category = (int)rhs;
+            args->Category = (int)result;
 
             args->Result = 1;
         }
         private unsafe void PluginInfo_IsSeekFileSupported(PluginInfo_IsSeekFileSupported_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IPluginInfo)lhs.Target!;
-            var rhs = plugin.IsSeekFileSupported();
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IPluginInfo)handle.Target!;
+            var result = plugin.IsSeekFileSupported();
 
-            args->Out = rhs ? 1 : 0;
+            args->Out = result ? 1 : 0;
             args->Result = 1;
         }
         private unsafe void PluginInfo_IsMoveFileSupported(PluginInfo_IsMoveFileSupported_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IPluginInfo)lhs.Target!;
-            var rhs = plugin.IsMoveFileSupported();
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IPluginInfo)handle.Target!;
+            var result = plugin.IsMoveFileSupported();
 
-            args->Out = rhs ? 1 : 0;
+            args->Out = result ? 1 : 0;
             args->Result = 1;
         }
         private unsafe void PluginInfo_IsConfigurable(PluginInfo_IsConfigurable_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IPluginInfo)lhs.Target!;
-            var rhs = plugin.IsConfigurable();
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IPluginInfo)handle.Target!;
+            var result = plugin.IsConfigurable();
 
-            args->Out = rhs ? 1 : 0;
+            args->Out = result ? 1 : 0;
             args->Result = 1;
         }
         private unsafe void IBackupDataRead_OpenFile(IBackupDataRead_OpenFile_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IBackupDataRead)lhs.Target!;
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IBackupDataRead)handle.Target!;
             var strPath = Marshal.PtrToStringUni(args->StrPath);
-            var rhs0 = (FileAccessMode)args->Mode;
-            uint rhs1 = args->Fh;
-            ErrorCode rhs = plugin.OpenFile(strPath, rhs0, ref rhs1);
+            var mode = (FileAccessMode)args->Mode;
+            uint fh = args->Fh;
+            ErrorCode errorCode = plugin.OpenFile(strPath, mode, ref fh);
 
-            args->ErrorId = (int)rhs;
-            args->Fh = rhs1;
+            args->ErrorId = (int)errorCode;
+            args->Fh = fh;
             args->Result = 1;
         }
         private unsafe void IBackupDataRead_ReadFile(IBackupDataRead_ReadFile_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IBackupDataRead)lhs.Target!;
-            uint rhs1 = args->Sz;
-            ErrorCode rhs = plugin.ReadFile(new Span<byte>(args->Buf.ToPointer(), (int)args->Sz), ref rhs1, args->Fh);
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IBackupDataRead)handle.Target!;
+            uint size = args->Sz;
+            ErrorCode errorCode = plugin.ReadFile(new Span<byte>(args->Buf.ToPointer(), (int)args->Sz), ref size, args->Fh);
 
-            args->ErrorId = (int)rhs;
-            args->Sz = rhs1;
+            args->ErrorId = (int)errorCode;
+            args->Sz = size;
             args->Result = 1;
         }
         private unsafe void IBackupDataRead_SeekFile(IBackupDataRead_SeekFile_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IBackupDataRead)lhs.Target!;
-            ErrorCode rhs = plugin.SeekFile(args->Fh, args->Offset);
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IBackupDataRead)handle.Target!;
+            ErrorCode errorCode = plugin.SeekFile(args->Fh, args->Offset);
 
-            args->ErrorId = (int)rhs;
+            args->ErrorId = (int)errorCode;
             args->Result = 1;
         }
         private unsafe void IBackupDataRead_CloseFile(IBackupDataRead_CloseFile_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IBackupDataRead)lhs.Target!;
-            ErrorCode rhs = plugin.CloseFile(args->Fh);
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IBackupDataRead)handle.Target!;
+            ErrorCode errorCode = plugin.CloseFile(args->Fh);
 
-            args->ErrorId = (int)rhs;
+            args->ErrorId = (int)errorCode;
             args->Result = 1;
         }
         private unsafe void IBackupDataRead_GetElementAttributes(IBackupDataRead_GetElementAttributes_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IBackupDataRead)lhs.Target!;
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IBackupDataRead)handle.Target!;
             var strPath = Marshal.PtrToStringUni(args->StrPath);
-            FAttributes rhs2 = new FAttributes();
-            ErrorCode rhs = plugin.GetElementAttributes(strPath, ref rhs2);
+            FAttributes attributes = new FAttributes();
+            ErrorCode errorCode = plugin.GetElementAttributes(strPath, ref attributes);
 
-            if (rhs.IsSuccess())
+            if (errorCode.IsSuccess())
             {
-                args->HasCreationDate = rhs2.CreationDate.HasValue ? 1 : 0;
-                if (rhs2.CreationDate.HasValue)
-                    args->CreationDate = rhs2.CreationDate.Value.ToUnixTimeSeconds();
+                args->HasCreationDate = attributes.CreationDate.HasValue ? 1 : 0;
+                if (attributes.CreationDate.HasValue)
+                    args->CreationDate = attributes.CreationDate.Value.ToUnixTimeSeconds();
 
-                args->HasLastAccessDate = rhs2.LastAccessDate.HasValue ? 1 : 0;
-                if (rhs2.LastAccessDate.HasValue)
-                    args->LastAccessDate = rhs2.LastAccessDate.Value.ToUnixTimeSeconds();
+                args->HasLastAccessDate = attributes.LastAccessDate.HasValue ? 1 : 0;
+                if (attributes.LastAccessDate.HasValue)
+                    args->LastAccessDate = attributes.LastAccessDate.Value.ToUnixTimeSeconds();
 
-                args->HasLastModificationDate = rhs2.LastModificationDate.HasValue ? 1 : 0;
-                if (rhs2.LastModificationDate.HasValue)
-                    args->LastModificationDate = rhs2.LastModificationDate.Value.ToUnixTimeSeconds();
+                args->HasLastModificationDate = attributes.LastModificationDate.HasValue ? 1 : 0;
+                if (attributes.LastModificationDate.HasValue)
+                    args->LastModificationDate = attributes.LastModificationDate.Value.ToUnixTimeSeconds();
 
-                args->HasSize = rhs2.Size.HasValue ? 1 : 0;
-                if (rhs2.Size.HasValue)
-                    args->Size = rhs2.Size.Value;
+                args->HasSize = attributes.Size.HasValue ? 1 : 0;
+                if (attributes.Size.HasValue)
+                    args->Size = attributes.Size.Value;
 
-                args->Type = (uint)rhs2.Type;
+                args->Type = (uint)attributes.Type;
 
-                if (rhs2.Custom != null && rhs2.Custom.Length > 0)
-                    Native.String_Assign(args->Custom, rhs2.Custom);
+                if (attributes.Custom != null && attributes.Custom.Length > 0)
+                    Native.String_Assign(args->Custom, attributes.Custom);
             }
 
-            args->ErrorId = (int)rhs;
+            args->ErrorId = (int)errorCode;
             args->Result = 1;
         }
         private unsafe void IBackupDataRead_GetListing(IBackupDataRead_GetListing_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IBackupDataRead)lhs.Target!;
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IBackupDataRead)handle.Target!;
             var strPath = Marshal.PtrToStringUni(args->StrPath);
-            FileList rhs2 = new FileList(args->Listing);
-            ErrorCode rhs = plugin.GetListing(strPath, rhs2);
+            FileList fileList = new FileList(args->Listing);
+            ErrorCode errorCode = plugin.GetListing(strPath, fileList);
 
-            args->ErrorId = (int)rhs;
+            args->ErrorId = (int)errorCode;
             args->Result = 1;
         }
         private unsafe void IBackupDataRead_OnStop(IBackupDataRead_OnStop_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IBackupDataRead)lhs.Target!;
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IBackupDataRead)handle.Target!;
             plugin.OnStop();
 
             args->Result = 1;
         }
         private unsafe void IBackupDataRead_GetDirectorySpaceInfo(IBackupDataRead_GetDirectorySpaceInfo_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IBackupDataRead)lhs.Target!;
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IBackupDataRead)handle.Target!;
             var strPath = Marshal.PtrToStringUni(args->StrPath);
-            ulong rhs1, rhs2;
-            ErrorCode rhs = plugin.GetDirectorySpaceInfo(strPath, out rhs1, out rhs2);
+            ulong total, free;
+            ErrorCode errorCode = plugin.GetDirectorySpaceInfo(strPath, out total, out free);
 
-            if (rhs.IsSuccess())
+            if (errorCode.IsSuccess())
             {
-                args->TotalSpace = rhs1;
-                args->FreeSpace = rhs2;
+                args->TotalSpace = total;
+                args->FreeSpace = free;
             }
-            args->ErrorId = (int)rhs;
+            args->ErrorId = (int)errorCode;
 
             args->Result = 1;
         }
         private unsafe void IBackupDataRead_NewReadBatch(IBackupDataRead_NewReadBatch_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IBackupDataRead)lhs.Target!;
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IBackupDataRead)handle.Target!;
 
-            var result = 0u;
-            ErrorCode rhs = plugin.NewReadBatch(ref result);
-            if (rhs.IsSuccess())
+            var bh = 0u;
+            ErrorCode errorCode = plugin.NewReadBatch(ref bh);
+            if (errorCode.IsSuccess())
             {
-                args->Bh = result;
+                args->Bh = bh;
             }
 
-            args->ErrorId = (int)rhs;
+            args->ErrorId = (int)errorCode;
             args->Result = 1;
         }
         private unsafe void IBackupDataRead_AddToReadBatch(IBackupDataRead_AddToReadBatch_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IBackupDataRead)lhs.Target!;
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IBackupDataRead)handle.Target!;
             var strPath = Marshal.PtrToStringUni(args->StrPath);
-            ErrorCode rhs = plugin.AddToReadBatch(strPath, args->Bh);
+            ErrorCode errorCode = plugin.AddToReadBatch(strPath, args->Bh);
 
-            args->ErrorId = (int)rhs;
+            args->ErrorId = (int)errorCode;
             args->Result = 1;
         }
         private unsafe void IBackupDataRead_FlushReadBatch(IBackupDataRead_FlushReadBatch_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IBackupDataRead)lhs.Target!;
-            ErrorCode rhs = plugin.FlushReadBatch(args->Bh);
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IBackupDataRead)handle.Target!;
+            ErrorCode errorCode = plugin.FlushReadBatch(args->Bh);
 
-            args->ErrorId = (int)rhs;
+            args->ErrorId = (int)errorCode;
             args->Result = 1;
         }
         private unsafe void IBackupDataRead_ReleaseReadBatch(IBackupDataRead_ReleaseReadBatch_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IBackupDataRead)lhs.Target!;
-            ErrorCode rhs = plugin.ReleaseReadBatch(args->Bh);
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IBackupDataRead)handle.Target!;
+            ErrorCode errorCode = plugin.ReleaseReadBatch(args->Bh);
 
-            args->ErrorId = (int)rhs;
+            args->ErrorId = (int)errorCode;
             args->Result = 1;
         }
         private unsafe void IBackupDataRead_EscapeIllegalSymbols(IBackupDataRead_EscapeIllegalSymbols_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IBackupDataRead)lhs.Target!;
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IBackupDataRead)handle.Target!;
             var strPath = Marshal.PtrToStringUni(args->StrPath);
-            string rhs = plugin.EscapeIllegalSymbols(strPath!);
+            string result = plugin.EscapeIllegalSymbols(strPath!);
 
-            Native.String_Assign(args->Out, rhs);
+            Native.String_Assign(args->Out, result);
             args->Result = 1;
         }
         private unsafe void IBackupDataWrite_WriteFile(IBackupDataWrite_WriteFile_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IBackupDataWrite)lhs.Target!;
-            var rhs1 = args->Sz;
-            ErrorCode rhs = plugin.WriteFile(new ReadOnlySpan<byte>(args->Buf.ToPointer(), (int)args->Sz), ref rhs1, args->Fh);
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IBackupDataWrite)handle.Target!;
+            var size = args->Sz;
+            ErrorCode errorCode = plugin.WriteFile(new ReadOnlySpan<byte>(args->Buf.ToPointer(), (int)args->Sz), ref size, args->Fh);
 
-            args->ErrorId = (int)rhs;
-            args->Sz = rhs1;
+            args->ErrorId = (int)errorCode;
+            args->Sz = size;
             args->Result = 1;
         }
         private unsafe void IBackupDataWrite_SetElementAttributes(IBackupDataWrite_SetElementAttributes_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IBackupDataWrite)lhs.Target!;
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IBackupDataWrite)handle.Target!;
             var strPath = Marshal.PtrToStringUni(args->StrPath);
 
             FAttributes attrs = new FAttributes();
@@ -494,102 +494,102 @@ namespace PELRILOR.Managed.Interfaces
             if (args->custom != IntPtr.Zero)
                 attrs.Custom = Marshal.PtrToStringUni(args->custom);
 
-            ErrorCode rhs = plugin.SetElementAttributes(strPath, attrs);
+            ErrorCode errorCode = plugin.SetElementAttributes(strPath, attrs);
 
-            args->ErrorId = (int)rhs;
+            args->ErrorId = (int)errorCode;
             args->Result = 1;
         }
         private unsafe void IBackupDataWrite_CreateFolder(IBackupDataWrite_CreateFolder_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IBackupDataWrite)lhs.Target!;
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IBackupDataWrite)handle.Target!;
             var strPath = Marshal.PtrToStringUni(args->StrPath);
-            ErrorCode rhs = plugin.CreateFolder(strPath!);
+            ErrorCode errorCode = plugin.CreateFolder(strPath!);
 
-            args->ErrorId = (int)rhs;
+            args->ErrorId = (int)errorCode;
             args->Result = 1;
         }
         private unsafe void IBackupDataWrite_DeleteFolder(IBackupDataWrite_DeleteFolder_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IBackupDataWrite)lhs.Target!;
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IBackupDataWrite)handle.Target!;
             var strPath = Marshal.PtrToStringUni(args->StrPath);
-            ErrorCode rhs = plugin.DeleteFolder(strPath!);
+            ErrorCode errorCode = plugin.DeleteFolder(strPath!);
 
-            args->ErrorId = (int)rhs;
+            args->ErrorId = (int)errorCode;
             args->Result = 1;
         }
         private unsafe void IBackupDataWrite_DeleteFile(IBackupDataWrite_DeleteFile_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IBackupDataWrite)lhs.Target!;
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IBackupDataWrite)handle.Target!;
             var strPath = Marshal.PtrToStringUni(args->StrPath);
-            ErrorCode rhs = plugin.DeleteFile(strPath!);
+            ErrorCode errorCode = plugin.DeleteFile(strPath!);
 
-            args->ErrorId = (int)rhs;
+            args->ErrorId = (int)errorCode;
             args->Result = 1;
         }
         private unsafe void IBackupDataWrite_MoveFile(IBackupDataWrite_MoveFile_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IBackupDataWrite)lhs.Target!;
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IBackupDataWrite)handle.Target!;
             var strPathFrom = Marshal.PtrToStringUni(args->StrPathFrom);
             var strPathTo = Marshal.PtrToStringUni(args->StrPathTo);
-            ErrorCode rhs = plugin.MoveFile(strPathFrom!, strPathTo!);
+            ErrorCode errorCode = plugin.MoveFile(strPathFrom!, strPathTo!);
 
-            args->ErrorId = (int)rhs;
+            args->ErrorId = (int)errorCode;
             args->Result = 1;
         }
         private unsafe void IBackupDataWrite_BeginTransaction(IBackupDataWrite_BeginTransaction_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IBackupDataWrite)lhs.Target!;
-            ErrorCode rhs = plugin.BeginTransaction();
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IBackupDataWrite)handle.Target!;
+            ErrorCode errorCode = plugin.BeginTransaction();
 
-            args->ErrorId = (int)rhs;
+            args->ErrorId = (int)errorCode;
             args->Result = 1;
         }
         private unsafe void IBackupDataWrite_CommitTransaction(IBackupDataWrite_CommitTransaction_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IBackupDataWrite)lhs.Target!;
-            ErrorCode rhs = plugin.CommitTransaction();
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IBackupDataWrite)handle.Target!;
+            ErrorCode errorCode = plugin.CommitTransaction();
 
-            args->ErrorId = (int)rhs;
+            args->ErrorId = (int)errorCode;
             args->Result = 1;
         }
         private unsafe void IBackupDataWrite_NewWriteBatch(IBackupDataWrite_NewWriteBatch_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IBackupDataWrite)lhs.Target!;
-            var result = 0u;
-            ErrorCode rhs = plugin.NewWriteBatch(ref result);
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IBackupDataWrite)handle.Target!;
+            var bh = 0u;
+            ErrorCode errorCode = plugin.NewWriteBatch(ref bh);
 
-            if (rhs.IsSuccess())
+            if (errorCode.IsSuccess())
             {
-                args->Bh = result;
+                args->Bh = bh;
             }
 
-            args->ErrorId = (int)rhs;
+            args->ErrorId = (int)errorCode;
             args->Result = 1;
         }
         private unsafe void IBackupDataWrite_AddToWriteBatch(IBackupDataWrite_AddToWriteBatch_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IBackupDataWrite)lhs.Target!;
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IBackupDataWrite)handle.Target!;
             var strPath = Marshal.PtrToStringUni(args->StrPath);
-            ErrorCode rhs = plugin.AddToWriteBatch(strPath!, args->Bh);
+            ErrorCode errorCode = plugin.AddToWriteBatch(strPath!, args->Bh);
 
-            args->ErrorId = (int)rhs;
+            args->ErrorId = (int)errorCode;
             args->Result = 1;
         }
         private unsafe void IBackupDataWrite_ReleaseWriteBatch(IBackupDataWrite_ReleaseWriteBatch_Args* args)
         {
-            var lhs = GCHandle.FromIntPtr(args->Obj);
-            var plugin = (IBackupDataWrite)lhs.Target!;
-            ErrorCode rhs = plugin.ReleaseWriteBatch(args->Bh);
+            var handle = GCHandle.FromIntPtr(args->Obj);
+            var plugin = (IBackupDataWrite)handle.Target!;
+            ErrorCode errorCode = plugin.ReleaseWriteBatch(args->Bh);
 
-            args->ErrorId = (int)rhs;
+            args->ErrorId = (int)errorCode;
             args->Result = 1;
         }
     }
