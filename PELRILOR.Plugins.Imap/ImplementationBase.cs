@@ -435,8 +435,8 @@ namespace PELRILOR.Plugins.Imap
                     // dispose not handled stream data
                     foreach (KeyValuePair<uint, OpenedMessage> entry in this.openedMessages)
                     {
-                        // Handles opened from a batch have their stream disposed here and again by
-                        // the batch below. MemoryStream accepts repeated Dispose calls.
+                        // Handles opened from a batch dispose their own stream here, and the batch
+                        // below disposes the stream whose buffer they read.
                         entry.Value.Dispose();
                     }
                     this.openedMessages.Clear();
